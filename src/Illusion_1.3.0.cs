@@ -16,7 +16,7 @@ using System.Windows.Shell;
 using System.Windows.Threading;
 namespace Illusion
 {
-public partial class Messenger : Window
+public partial class Messenger
 {
 async Task AuthenticateAsync()
 {

@@ -227,28 +227,6 @@ namespace Illusion
                 System.IO.File.WriteAllText(path, key);
         }
 
-        /// <summary>
-        /// Runs a network step and reports what happened. sessionConnected becomes true only when
-        /// the step finishes without throwing. Before sign-in, errors appear on the auth form
-        /// (translated). After sign-in, they appear as a toast.
-        /// </summary>
-        async Task Guard(Func<Task> task)
-        {
-            try
-            {
-                await task();
-                sessionConnected = true;
-            }
-            catch (Exception caught)
-            {
-                if (me == null)
-                    Get<TextBlock>("AuthError").Text = T(caught.Message);
-                Connection(false);
-                if (me != null)
-                    ToastRaw(caught.Message);
-            }
-        }
-
         void SetServer()
         {
             string value = Get<TextBox>("ServerInput").Text.Trim().TrimEnd('/');
@@ -276,28 +254,6 @@ namespace Illusion
             // Stores the scheme, host and port only. API paths are appended to this value later.
             server = uri.GetLeftPart(UriPartial.Authority).TrimEnd('/');
             System.Net.ServicePointManager.FindServicePoint(uri).ConnectionLimit = 12;
-        }
-
-        /// <summary>
-        /// Every call except the sign-in calls sends the session token, so auth must be false until
-        /// me holds a token. An empty response body becomes an empty dictionary rather than a parse
-        /// error. On a failed status, the server's "error" text is thrown when present, otherwise
-        /// the HTTP reason phrase.
-        /// </summary>
-        async Task<Dictionary<string, object>> Api(string method, string path, object body = null, bool auth = true)
-        {
-            HttpRequestMessage request = new HttpRequestMessage(new HttpMethod(method), server + path);
-            if (auth) request.Headers.Add("X-Session", (string)me["token"]);
-            if (body != null)
-                request.Content = new StringContent(json.Serialize(body), Encoding.UTF8, "application/json");
-            HttpResponseMessage response = await http.SendAsync(request);
-            string payload = await response.Content.ReadAsStringAsync();
-            Dictionary<string, object> result = string.IsNullOrWhiteSpace(payload)
-                ? new Dictionary<string, object>()
-                : json.Deserialize<Dictionary<string, object>>(payload);
-            if (!response.IsSuccessStatusCode)
-                throw new Exception(result.ContainsKey("error") ? (string)result["error"] : response.ReasonPhrase);
-            return result;
         }
 
         void ToggleAuth()
@@ -381,8 +337,6 @@ namespace Illusion
             timer.Start();
         }
 
-        public Task Refresh() { return RefreshExperience(); }
-
         async Task FindPeer()
         {
             StackPanel reveal = new StackPanel();
@@ -420,16 +374,6 @@ namespace Illusion
         Task LoadMessages(bool initial)
         {
             return FetchConversation(initial);
-        }
-
-        Task LoadOlder()
-        {
-            return FetchOlder();
-        }
-
-        public Task Send()
-        {
-            return QueueMessage();
         }
 
         static SolidColorBrush Brush(string color)

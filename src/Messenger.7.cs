@@ -100,7 +100,7 @@ namespace Illusion {
 			}
 		}
 
-		async Task<Dictionary<string, object>> Api (string method, string path, object body, bool auth)
+		async Task<Dictionary<string, object>> Api (string method, string path, object body = null, bool auth = true)
 		{
 			int attempt = generation;
 			using (var request = new HttpRequestMessage(new HttpMethod(method), server + path)) {

@@ -71,7 +71,7 @@ async Task SearchUsersAsync()
 }
 async void ExportKeyClick(object sender,RoutedEventArgs e)
 {
- await Guard(ExportKey);
+ await Guard(BackupKey);
 }
 sealed class VerificationScope
 {

@@ -79,7 +79,7 @@ namespace Illusion
 
         async Task SyncLoop(CancellationToken cancellation, int gen)
         {
-            if (await CloudLive(cancellation, gen))
+            if (await CloudLiveLoopAsync(cancellation, gen))
             {
                 return;
             }

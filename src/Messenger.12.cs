@@ -46,7 +46,7 @@ namespace Illusion {
             // Reply and attachment are copied now because the user can change them during the
             // await.
             var localReply = reply;
-            var localMedia = pendingMedia;
+            var localMedia = pendingMedia; var attachedMedia = localMedia;
             var viewOnce = Get<CheckBox>("ViewOnceCheck").IsChecked == true;
             Dictionary<string, object> localMediaPreview = null;
             if (localMedia != null) {
@@ -76,7 +76,7 @@ namespace Illusion {
             });
             Dictionary<string, object> envelope;
             try {
-                envelope = await Task.Run(() => Crypto.Seal(content, peerKey, senderId, recipientId, ownKey, policy));
+                envelope = await Task.Run(() => Crypto.Encrypt(content, senderId, recipientId, clientId, ownKey, peerKey, policy));
                 if (gen != generation || me == null) return;
                 var capturedMessage = new Dictionary<string, object>() {
                     { "senderId", senderId }, { "recipientId", recipientId }, { "clientId", clientId }, { "envelope", envelope }, { "media", localMedia }, { "viewOnce", viewOnce }, { "createdAt", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() }
@@ -102,7 +102,7 @@ namespace Illusion {
                     Get<TextBox>("Composer").Clear();
                     reply = null;
                     // The attachment is only cleared if it is still the one that was sent.
-                    if (ReferenceEquals(pendingMedia, localMedia)) pendingMedia = null;
+                    if (ReferenceEquals(pendingMedia, attachedMedia)) pendingMedia = null;
                     UpdateAttachment();
                     Get<CheckBox>("ViewOnceCheck").IsChecked = false;
                     UpdateReply(); UpdateMessageViews(true, false, true);

@@ -292,18 +292,18 @@ namespace Illusion
                     if (register)
                     {
                         Get<TextBlock>("AuthError").Text = "Save your recovery backup before continuing.";
-                        await SaveKeyPackage();
+                        await BackupKey();
                     }
                     else
                     {
-                        try { await RestoreKeyPackage(); }
+                        try { await RestoreKeyWithPassword(); }
                         catch (Exception caught) {
                             Get<TextBlock>("AuthError").Text = T(caught.Message);
                             return;
                         }
                     }
                 Enter();
-                await Load();
+                await Refresh();
             });
         }
 
@@ -368,7 +368,7 @@ namespace Illusion
 
         public Task SelectPeer(Dictionary<string, object> user)
         {
-            return SelectConversation(user);
+            return SwitchPeer(user);
         }
 
         Task LoadMessages(bool initial)
@@ -685,15 +685,8 @@ namespace Illusion
             else
             {
                 Button markVerified = new Button { Content = T("Mark as verified"), Margin = new Thickness(0, 10, 0, 8) };
-                markVerified.Click += delegate
-                {
-                    // Verification is saved per contact id as the fingerprint itself. This lets
-                    // IsVerified compare the saved value with the current key.
-                    settings["verified:" + (string)peer["id"]] = peerPrint;
-                    SaveSettings();
-                    markVerified.IsEnabled = false;
-                    markVerified.Content = T("Verified contact");
-                };
+                // The fingerprint read above is written to the file IsVerified reads.
+                markVerified.Click += new MarkVerifiedScope { scope = new VerificationScope { peerPrint = peerPrint, owner = this }, markVerified = markVerified }.OnMarkVerified;
                 panel.Children.Add(markVerified);
             }
             panel.Children.Add(Label("The server sees account names, message times, and who talks to whom. Message bodies are encrypted. First contact still trusts the server's key directory; compare fingerprints for stronger assurance. This prototype has not had an independent security audit.", 13));

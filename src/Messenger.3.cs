@@ -99,7 +99,7 @@ public partial class Messenger {
             // that change.
             if(generation!=gen || name.Text!=(string)me["username"]){status.Text=T("Account changed. Please try again.");confirm.IsEnabled=true;return;}
             string error=await RelayResult("/account/delete/request","POST",new Dictionary<string,object>{
-                {"token",me?["token"]},{"username",name.Text},{"password",password.Password}
+                {"token",token},{"username",name.Text},{"password",password.Password}
             });
             // If the generation moved during the request, the result belongs to a session that is
             // no longer current, so it is neither shown nor used to close the dialog.
@@ -160,7 +160,7 @@ public partial class Messenger {
         Get<Button>("CloseSearchButton").Click+=delegate{CloseSearch();};
         Get<Button>("CancelReplyButton").Click+=delegate{reply=null;UpdateReply();CaptureDraft();dirtyLocal=true;};
         Get<Button>("EmojiButton").Click+=delegate{ShowEmoji();};
-        Get<Button>("RetryButton").Click+=async delegate{await FlushOutbox();if(me!=null)await Poll(false);};
+        Get<Button>("RetryButton").Click+=async delegate{await FlushOutbox();if(me!=null)await Refresh();};
         Get<Button>("NewMessagesButton").Click+=async delegate{ShowArea("chat");try{await LoadHistory(true,false);}catch{} Get<ScrollViewer>("MessageScroll").ScrollToEnd();UpdateNewMessageJump();};
         Get<ScrollViewer>("MessageScroll").ScrollChanged+=async delegate(object sender,ScrollChangedEventArgs e){
             UpdateNewMessageJump();Dictionary<string,object> chat=peer;
@@ -283,7 +283,7 @@ public partial class Messenger {
         if(notificationToast!=null){Window old=notificationToast;notificationToast=null;old.Close();}
     }
 
-    void ShowNotice(string text,bool error){Get<Border>("NoticePanel").Visibility=string.IsNullOrEmpty(text)?Visibility.Collapsed:Visibility.Visible;Get<TextBlock>("NoticeText").Text=text;Get<Border>("NoticePanel").Background=Brush(error?"#30212D":"#17253B");}
+    void ShowNotice(string text,bool error=false){Get<Border>("NoticePanel").Visibility=string.IsNullOrEmpty(text)?Visibility.Collapsed:Visibility.Visible;Get<TextBlock>("NoticeText").Text=text;Get<Border>("NoticePanel").Background=Brush(error?"#30212D":"#17253B");}
 
     void Connection(bool connected){
         sessionConnected=connected;

@@ -116,7 +116,7 @@ namespace Illusion {
    panel.Children.Add(Label("@"+user["username"],13));panel.Children.Add(LabelRaw(Str(p,"bio","No description yet."),14));
   }
   void ShowProfile(Dictionary<string,object> user,bool edit){
-   if(edit){ShowProfileEditor(user);return;}
+   if(edit){EditProfile();return;}
    var panel=new StackPanel();DecorateProfile(panel,user);var report=new Button{Content=T("Report profile")};panel.Children.Add(report);var dlg=Dialog("Profile",panel);report.Click+=(s,e)=>ReportDialog(user,null,null);dlg.ShowDialog();
   }
   /// <summary>
@@ -146,7 +146,7 @@ namespace Illusion {
    // expiry. Then every cached message that Removed accepts, from history or the flat message map,
    // is passed by id to RemoveFromCache, with duplicate ids dropped.
    var now=DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();foreach(var item in contentDeadlines.ToArray()) if(item.Value>0&&item.Value<=now)item.Key.Close();RemoveFromCache(history.Values.SelectMany(x=>x).Concat(messages.Values).Where(Removed).Select(x=>Convert.ToInt64(x["id"])).Distinct().ToArray());
-   foreach(var item in decoded.Where(item=>item.Value.ExpiresAt>0&&item.Value.ExpiresAt<=now).ToArray())decoded.Remove(item.Key);
+   foreach(var item in decoded.Where(item=>item.Value.Deadline>0&&item.Value.Deadline<=now).ToArray())decoded.Remove(item.Key);
   }
  }
 }

@@ -86,7 +86,7 @@ public partial class Messenger
  DrawWallpaper();
  }
  private void OnToggleAuthClick(object s,RoutedEventArgs e){ToggleAuth();}
- private async void OnSignInClick(object s,RoutedEventArgs e){await Guard(SignIn);}
+ private async void OnSignInClick(object s,RoutedEventArgs e){await Guard(AuthenticateAsync);}
  private async void OnSignInKeyDown(object s,KeyEventArgs e){if(e.Key==Key.Return)await Guard(SignIn);}
  private void OnSearchFocusClick(object s,RoutedEventArgs e){
    Get<TextBox>("SearchInput").Focus();

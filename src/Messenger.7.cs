@@ -30,12 +30,12 @@ namespace Illusion {
 		{
 			var item = Get<ListBox>("ChatList").SelectedItem as ListBoxItem;
 			if (!updatingChats && item != null && item.Tag != null)
-				await Guard(() => Open((Chat)item.Tag, null));
+				await Guard(() => SelectPeer((Dictionary<string, object>)item.Tag));
 		}
 
 		async void Tick_Tick (object sender, EventArgs e)
 		{
-			if (me != null) await Guard(PollUpdates);
+			if (me != null) await Guard(Refresh);
 		}
 
 		async void Send_Click (object sender, RoutedEventArgs e)
@@ -60,17 +60,17 @@ namespace Illusion {
 
 		async void Import_Click (object sender, RoutedEventArgs e)
 		{
-			await Guard(ImportKey);
+			await Guard(RestoreKeyWithPassword);
 		}
 
 		async void ExperienceTimer_Tick (object sender, EventArgs e)
 		{
-			await Guard(ExperienceTick);
+			await Guard(Refresh);
 		}
 
 		async void ResumeTick_Tick (object sender, EventArgs e)
 		{
-			await Guard(Resume);
+			await Guard(LaunchSessionAsync);
 		}
 
 		async Task Guard (Func<Task> task)

@@ -91,22 +91,22 @@ public Messenger(string profileDir=null){ ProfileDir = profileDir ?? System.IO.P
  InitializeLocalization(); CaptureLocalizedElements(Window.Content as DependencyObject, false); ApplyWindowLanguage(); Get<TextBlock>("VersionLabel").Text="1.3.0"; Get<Button>("AuthButton").Content=T("Sign in"); Get<Button>("SwitchAuthButton").Content=T("Create an account"); Get<Button>("TermsLink").Content=T("Terms"); Get<Button>("PrivacyLink").Content=T("Privacy"); InitializeConnection();
  Get<TextBox>("UsernameInput").Text=Setting("username",""); Get<CheckBox>("LanConsent").IsChecked=Setting("lan","false")=="true"; ApplyTheme(); DrawAura();
  Get<Canvas>("ChatWallpaper").SizeChanged += (s,e)=>DrawWallpaper();
- Get<Button>("SwitchAuthButton").Click += (s,e)=>ToggleAuth(); Get<Button>("AuthButton").Click += async(s,e)=>await Auth();
- Get<PasswordBox>("PasswordInput").KeyDown += async(s,e)=>{ if(e.Key==Key.Enter) await Auth(); };
- Get<Button>("FindButton").Click += async(s,e)=>await FindUser();
- Get<TextBox>("SearchInput").KeyDown += async(s,e)=>{ if(e.Key==Key.Enter) await FindUser(); };
- Get<ListBox>("ChatList").SelectionChanged += async(s,e)=>await SelectChat();
- Get<Button>("SavedButton").Click += async(s,e)=>await OpenSavedChat();
+ Get<Button>("SwitchAuthButton").Click += (s,e)=>ToggleAuth(); Get<Button>("AuthButton").Click += async(s,e)=>await Guard(AuthenticateAsync);
+ Get<PasswordBox>("PasswordInput").KeyDown += async(s,e)=>{ if(e.Key==Key.Enter) await Guard(AuthenticateAsync); };
+ Get<Button>("FindButton").Click += async(s,e)=>await Guard(SearchUsersAsync);
+ Get<TextBox>("SearchInput").KeyDown += async(s,e)=>{ if(e.Key==Key.Enter) await Guard(SearchUsersAsync); };
+ Get<ListBox>("ChatList").SelectionChanged += ChatList_SelectionChanged;
+ Get<Button>("SavedButton").Click += async(s,e)=>await Guard(SelectSelf);
  Get<Button>("ChatsButton").Click += delegate{Get<TextBox>("SearchInput").Focus();};
  Get<Button>("SendButton").Click += async(s,e)=>await Send();
  // Plain Enter sends. Ctrl+Enter or Shift+Enter fall through to the text box and insert a newline.
  Get<TextBox>("Composer").PreviewKeyDown += async(s,e)=>{ if(e.Key==Key.Enter && (Keyboard.Modifiers & ModifierKeys.Control)==0 && (Keyboard.Modifiers & ModifierKeys.Shift)==0) {e.Handled=true; await Send();} };
- Get<Button>("OlderButton").Click += async (s,e)=>await ShowOlderMessages();
+ Get<Button>("OlderButton").Click += async (s,e)=>await Guard(LoadOlder);
  Get<Button>("VerifyButton").Click += delegate{ShowSafety();};
  Get<Button>("SettingsButton").Click += delegate{ShowSettings();};
- Get<Button>("ImportKeyButton").Click += async (s,e)=>await ImportKey(); Get<Button>("RecoverButton").Click+=delegate{ShowAccountRecovery();};
+ Get<Button>("ImportKeyButton").Click += async (s,e)=>await Guard(RestoreKeyWithPassword); Get<Button>("RecoverButton").Click+=delegate{ShowAccountRecovery();};
  Window.PreviewKeyDown += (s,e)=>{ if(e.Key==Key.K && Keyboard.Modifiers==ModifierKeys.Control) {Get<TextBox>("SearchInput").Focus();e.Handled=true;}};
- timer = new DispatcherTimer{Interval=TimeSpan.FromSeconds(1)}; timer.Tick += async (s,e)=>await Tick();
+ timer = new DispatcherTimer{Interval=TimeSpan.FromSeconds(1)}; timer.Tick += async (s,e)=>await Guard(ReadTimerTick);
  InitializeExperience(); InitializePrivacy();
  InitializeConsent();
  // Raising the generation lets pending async work that captured the old value see that the window
@@ -120,7 +120,7 @@ public Messenger(string profileDir=null){ ProfileDir = profileDir ?? System.IO.P
    if(!Window.IsActive){ await Task.Delay(650); continue; }
    string username=token.Length>0?Str(Get<TextBox>("UsernameInput").Text):Setting("username","");
    bool unlocked=token.Length>0 || !Str(PasswordBoxText(Get<PasswordBox>("PasswordInput"))).Equals("");
-   bool encryptionRecoveryRequired=unlocked && sync==null && Setting("user."+username+".IdentityPrivateKeyProtected","")=="";
+   bool encryptionRecoveryRequired=unlocked && syncTask==null && !File.Exists(KeyPath(username));
    bool rememberedPasswordPending=username.Length>0 && Setting("remember.password","").Length>0;
    bool hasMutationIntent=token.Length>0 && HasMutationIntent();
    if(encryptionRecoveryRequired){ await Task.Delay(700); continue; }
@@ -130,7 +130,7 @@ public Messenger(string profileDir=null){ ProfileDir = profileDir ?? System.IO.P
    if(rememberedPasswordPending){ await Task.Delay(700); if(closing) return; bool signedIn=await ResumeSavedSessionAsync(); if(!closing && signedIn){ continue; } await Task.Delay(1800); continue; }
    // Background sync starts at most once per session token source. A direct refresh runs only when
    // unlocked or when local changes are waiting to be sent.
-   if(token.Length>0){ if(unlocked || hasMutationIntent) await RefreshAsync().ConfigureAwait(true); else if(sessionStop==null){ sessionStop=new CancellationTokenSource(); StartBackgroundSync(sessionStop.Token); } }
+   if(token.Length>0){ if(unlocked || hasMutationIntent) await Refresh().ConfigureAwait(true); else if(sessionStop==null){ sessionStop=new CancellationTokenSource(); StartBackgroundSync(sessionStop.Token); } }
    // Polling slows with activity: 4.5 s with no chats and no open peer, 4 s while the open
    // conversation reports unseen items, otherwise 16 s.
    await Task.Delay(latestChats.Length==0 && peer==null ? 4500 : (conversationHasUnseen()==true ? 4000 : 16000));

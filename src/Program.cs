@@ -16,7 +16,7 @@ namespace Illusion {
   public async Task OpenOnceAsync(Dictionary<string,object> stub) {
    // The key, user id and peer are captured before the first await, so decryption and display use
    // the session that started the open even if those fields change meanwhile.
-   if(openingOnce || me==null || (string)stub["recipientId"]!=(string)me["id"]) return; if(MessageBox.Show(Window,"Open this view-once message? It will disappear even if opening fails or this window is closed. Screenshots and recordings are still possible.","Open once", MessageBoxButton.YesNo)!=MessageBoxResult.Yes) return; openingOnce=true; int captured=generation; byte[] key=privateKey; string mine=(string)me["id"]; Dictionary<string,object> user=peer;
+   if(openingOnce || me==null || (string)stub["recipientId"]!=(string)me["id"]) return; if(MessageBox.Show(Window,"Open this view-once message? It will disappear even if opening fails or this window is closed. Screenshots and recordings are still possible.","Open once", MessageBoxButton.YesNo)!=MessageBoxResult.Yes) return; openingOnce=true; int captured=generation; string key=privateKey; string mine=(string)me["id"]; Dictionary<string,object> user=peer;
    try {
     var opened=await Api("POST","/v1/open",new{id=stub["id"]},true);
     // The generation is checked again after each await; if it changed while the request ran, the
@@ -27,7 +27,7 @@ namespace Illusion {
     // locally even if decryption or display below fails.
     RemoveFromCache(new long[]{Convert.ToInt64(stub["id"])});
     SaveLocalState();
-    Content clear=await Task.Run(()=>Crypto.DecryptContent(message,mine,key));
+    Content clear=await Task.Run(()=>Decode(message,mine,key,(string)user["publicKey"],true));
     if(captured!=generation) return;
     ShowMessageContent(message,clear,user,true);
    } finally {openingOnce=false;}

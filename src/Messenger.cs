@@ -130,7 +130,7 @@ public Messenger(string profileDir=null){ ProfileDir = profileDir ?? System.IO.P
    if(rememberedPasswordPending){ await Task.Delay(700); if(closing) return; bool signedIn=await ResumeSavedSessionAsync(); if(!closing && signedIn){ continue; } await Task.Delay(1800); continue; }
    // Background sync starts at most once per session token source. A direct refresh runs only when
    // unlocked or when local changes are waiting to be sent.
-   if(token.Length>0){ if(unlocked || hasMutationIntent) await Refresh().ConfigureAwait(true); else if(sessionStop==null){ sessionStop=new CancellationTokenSource(); StartBackgroundSync(sessionStop.Token); } }
+   if(token.Length>0){ if(unlocked || hasMutationIntent) await Guard(Refresh).ConfigureAwait(true); else if(sessionStop==null){ sessionStop=new CancellationTokenSource(); StartBackgroundSync(sessionStop.Token); } }
    // Polling slows with activity: 4.5 s with no chats and no open peer, 4 s while the open
    // conversation reports unseen items, otherwise 16 s.
    await Task.Delay(latestChats.Length==0 && peer==null ? 4500 : (conversationHasUnseen()==true ? 4000 : 16000));

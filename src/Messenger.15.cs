@@ -128,9 +128,10 @@ namespace Illusion {
     try{
      // A session change since the form opened closes it without sending.
      if(gen!=owner.generation||owner.me==null){dialog.Close();return;}
-     // The wire values follow the order of the reason list in ReportDialog.
+     // The wire values follow the order of the reason list in ReportDialog. A view-once row that was
+     // never opened has no envelope, so it goes without evidence.
      var body=new Dictionary<string,object>{{"targetId",target["id"]},{"reason",new[]{"spam","harassment","threats","sexual-content","other"}[reason.SelectedIndex]},{"note",note.Text}};
-     if(message!=null){body["messageId"]=message["id"];if(share!=null&&share.IsChecked==true)body["evidence"]=new{envelope=message["envelope"],material=Crypto.ReportMaterial(message,(string)owner.me["id"],owner.privateKey)};}
+     if(message!=null){body["messageId"]=message["id"];if(share!=null&&share.IsChecked==true&&message.ContainsKey("envelope"))body["evidence"]=new{envelope=message["envelope"],material=Crypto.ReportMaterial(message,(string)owner.me["id"],owner.privateKey)};}
      var result=await owner.Api("POST","/v1/reports",body,true);status.Text=owner.T("Report #1 submitted for host review.").Replace("#1","#"+result["reportId"]);send.Content=owner.T("Submitted");}
     catch(Exception ex){status.Text=ex.Message;send.IsEnabled=true;}
    }

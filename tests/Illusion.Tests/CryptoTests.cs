@@ -56,6 +56,7 @@ namespace Illusion.Tests
         [InlineData("ciphertext")]
         [InlineData("viewOnce")]
         [InlineData("ttlSeconds")]
+        [InlineData("version")]
         public void DecryptRefusesChangedEnvelope(string field)
         {
             var message = SentMessage("{\"format\":\"illusion.message.v2\",\"text\":\"burn after reading\"}");
@@ -67,8 +68,10 @@ namespace Illusion.Tests
                 case "ciphertext": envelope["ciphertext"] = Flipped(envelope["ciphertext"]); break;
                 case "viewOnce": policy["viewOnce"] = false; break;
                 case "ttlSeconds": policy["ttlSeconds"] = 0; break;
+                case "version": envelope["v"] = 3; break;
             }
-            Assert.Throws<CryptographicException>(() => Crypto.Decrypt(message, BobId, keys.Bob, Crypto.Public(keys.Alice)));
+            var refused = Assert.Throws<CryptographicException>(() => Crypto.Decrypt(message, BobId, keys.Bob, Crypto.Public(keys.Alice)));
+            if (field == "version") Assert.Equal("Unsupported encryption version.", refused.Message);
         }
 
         [Fact]
@@ -83,6 +86,27 @@ namespace Illusion.Tests
             Assert.Throws<CryptographicException>(() => Crypto.Restore(backup, "correct horse battery stapler"));
         }
 
+        [Theory]
+        [InlineData("version", "Unsupported key file.")]
+        [InlineData("salt", "Invalid key file.")]
+        public void RestoreRefusesMalformedBackupBeforeDerivation(string field, string reason)
+        {
+            var backup = new Dictionary<string, object> { { "version", 2 }, { "salt", Convert.ToBase64String(new byte[16]) }, { "iv", Convert.ToBase64String(new byte[16]) }, { "ciphertext", Convert.ToBase64String(new byte[32]) }, { "mac", Convert.ToBase64String(new byte[32]) } };
+            if (field == "version") backup["version"] = 3; else backup["salt"] = Convert.ToBase64String(new byte[8]);
+            Assert.Equal(reason, Assert.Throws<CryptographicException>(() => Crypto.Restore(backup, "any password at all")).Message);
+        }
+
+        [Theory]
+        [InlineData("markup", "Invalid RSA key XML.")]
+        [InlineData("2048", "A 3072-bit RSA key is required.")]
+        public void KeyParsingRefusesMarkupAndOtherSizes(string kind, string reason)
+        {
+            string xml;
+            if (kind == "markup") xml = "<!DOCTYPE k>" + Crypto.Public(keys.Alice);
+            else using (var small = new RSACryptoServiceProvider(2048)) xml = small.ToXmlString(false);
+            Assert.Equal(reason, Assert.Throws<CryptographicException>(() => Crypto.Public(xml)).Message);
+        }
+
         [Fact]
         public void SealedAttachmentOpensAndRefusesChangedMac()
         {
@@ -91,6 +115,7 @@ namespace Illusion.Tests
             var cipher = Crypto.SealMedia(plain, out key, out iv, out macKey, out mac);
             Assert.Equal(plain, Crypto.OpenMedia(cipher, key, iv, macKey, mac));
             Assert.Throws<CryptographicException>(() => Crypto.OpenMedia(cipher, key, iv, macKey, Flipped(mac)));
+            Assert.Equal("Invalid attachment key.", Assert.Throws<CryptographicException>(() => Crypto.OpenMedia(cipher, Convert.ToBase64String(new byte[16]), iv, macKey, mac)).Message);
         }
 
         [Fact]

@@ -42,7 +42,7 @@ namespace Illusion {
    foreach(IDictionary d in new IDictionary[]{messages,drafts,replyDrafts,contacts,history,chatItems,decoded,views,notifiedUnread,chatTimers,videoThumbCache})d.Clear();outbox.Clear();searchMatches.Clear();latestChats=new Dictionary<string,object>[0];
    settings.Remove("token");settings.Remove("account");SaveSettings();
    updatingChats=true;Get<ListBox>("ChatList").Items.Clear();updatingChats=false;var list=Get<StackPanel>("MessageList");while(list.Children.Count>1)list.Children.RemoveAt(1);emptyMessage=null;
-   restoringDraft=true;Get<TextBox>("Composer").Clear();restoringDraft=false;CloseSearch();UpdateReply();UpdateAttachment();ShowArea("");ShowNotice("");
+   restoringDraft=true;Get<TextBox>("Composer").Clear();restoringDraft=false;Get<TextBox>("SearchInput").Clear();CloseSearch();UpdateReply();UpdateAttachment();ShowArea("");ShowNotice("");
    foreach(string name in new[]{"ChatTitle","ChatSubtitle","IdentityLabel","Avatar"})Get<TextBlock>(name).Text="";var shell=Get<TextBlock>("Avatar").Parent as Border;if(shell!=null)shell.Background=null;
    Get<Button>("VerifyButton").Visibility=Get<Button>("NewMessagesButton").Visibility=Visibility.Collapsed;Get<Border>("AuthOverlay").Visibility=Visibility.Visible;
   }

@@ -53,6 +53,9 @@ namespace Illusion
                 foreach (var row in history[peerId]) messages[Convert.ToInt64(row["id"])] = row;
                 await DecodeMessages(history[peerId], user);
             }
+            // Saved history may not reach back to the first message; only a full fetch or an
+            // older load that finds nothing more hides the button.
+            Get<Button>("OlderButton").Visibility = messages.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
             await DecodeMessages(outbox.Where(m => (string)m["recipientId"] == peerId).ToArray(), user);
             UpdateMessageViews(true);
             SaveLocalState();

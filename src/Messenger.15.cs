@@ -105,17 +105,19 @@ namespace Illusion {
   }
   /// <summary>
   /// One file per account under the profile folder, protected for this Windows user and replaced
-  /// atomically: drafts, reply drafts, history, outbox, the last open chat and chat timers.
+  /// atomically: drafts, reply drafts, history, outbox, the last open chat, chat timers and the chat list.
   /// </summary>
-  void SaveLocalState(){if(!localStateReady||me==null)return;AtomicWrite(localStatePath,Crypto.Protect(json.Serialize(new Dictionary<string,object>{{"drafts",drafts},{"replyDrafts",replyDrafts},{"history",history},{"outbox",outbox},{"lastPeer",lastPeer},{"timers",chatTimers}})));dirtyLocal=false;}
+  void SaveLocalState(){if(!localStateReady||me==null)return;AtomicWrite(localStatePath,Crypto.Protect(json.Serialize(new Dictionary<string,object>{{"drafts",drafts},{"replyDrafts",replyDrafts},{"history",history},{"outbox",outbox},{"lastPeer",lastPeer},{"timers",chatTimers},{"chats",latestChats}})));dirtyLocal=false;}
   void LoadLocalState(){
-   localStatePath=Path.Combine(ProfileDir,"state-"+Crypto.Fingerprint(server+"/"+(string)me["id"])+".dat");foreach(IDictionary d in new IDictionary[]{drafts,replyDrafts,history,chatTimers})d.Clear();outbox.Clear();lastPeer="";
+   localStatePath=Path.Combine(ProfileDir,"state-"+Crypto.Fingerprint(server+"/"+(string)me["id"])+".dat");foreach(IDictionary d in new IDictionary[]{drafts,replyDrafts,history,chatTimers,contacts})d.Clear();outbox.Clear();lastPeer="";latestChats=new Dictionary<string,object>[0];
    // An unreadable file (damaged, or protected for another Windows user) starts the account empty.
    try{if(File.Exists(localStatePath)){var s=json.Deserialize<Dictionary<string,object>>(Crypto.Unprotect(File.ReadAllText(localStatePath)));
     foreach(var x in (Dictionary<string,object>)s["drafts"])drafts[x.Key]=(string)x.Value;foreach(var x in (Dictionary<string,object>)s["replyDrafts"])replyDrafts[x.Key]=(Dictionary<string,object>)x.Value;
     foreach(var x in (Dictionary<string,object>)s["history"])history[x.Key]=((ArrayList)x.Value).Cast<Dictionary<string,object>>().ToList();foreach(var x in (Dictionary<string,object>)s["timers"])chatTimers[x.Key]=Convert.ToInt32(x.Value);
-    outbox.AddRange(((ArrayList)s["outbox"]).Cast<Dictionary<string,object>>());lastPeer=Str(s,"lastPeer");}}catch{}
-   localStateReady=true;dirtyLocal=false;
+    outbox.AddRange(((ArrayList)s["outbox"]).Cast<Dictionary<string,object>>());lastPeer=Str(s,"lastPeer");
+    // The chats the relay last listed, so the list and the last chat come back while offline.
+    latestChats=((ArrayList)s["chats"]).Cast<Dictionary<string,object>>().ToArray();foreach(var chat in latestChats)contacts[(string)chat["id"]]=chat;}}catch{}
+   localStateReady=true;dirtyLocal=false;UpdateChats(latestChats);
   }
   // A view-once message opens through the server once; anything else shows its decoded content.
   void ShowMedia(Dictionary<string,object> message,Dictionary<string,object> media,Dictionary<string,object> user){if(Once(message)){Guard(()=>OpenOnceAsync(message));return;}Content content;if(!decoded.TryGetValue(ContentKey(message),out content))throw new Exception("This attachment is not available.");ShowMessageContent(message,content,user,false);}

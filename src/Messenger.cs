@@ -25,7 +25,7 @@ public string ProfileDir;
 /// <summary>
 /// Raised from the serializer default so that large history or media payloads can be deserialized.
 /// </summary>
-readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 32000000 };
+readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
 /// <summary>
 /// Proxies, cookies and redirects are turned off. Each request gives up after 12 s, and buffered
 /// responses are capped at 12,000,000 bytes.

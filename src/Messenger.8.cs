@@ -128,7 +128,7 @@ namespace Illusion {
             // first entry is used instead.
             if (font.SelectedItem == null) font.SelectedIndex = 0;
             var effect = new ComboBox();
-            var effectValues = new[] { "None", "Outline", "Shadow", "Glow" };
+            var effectValues = ProfileEffects;
             foreach (string value in effectValues) {
                 effect.Items.Add(value);
             }

@@ -53,8 +53,8 @@ namespace Illusion
                 foreach (var row in history[peerId]) messages[Convert.ToInt64(row["id"])] = row;
                 await DecodeMessages(history[peerId], user);
             }
-            // Saved history may not reach back to the first message; only a full fetch or an
-            // older load that finds nothing more hides the button.
+            // Saved history may not reach back to the first message, so it offers older ones until
+            // an older load finds nothing more; with nothing saved, the full fetch below decides.
             Get<Button>("OlderButton").Visibility = messages.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
             await DecodeMessages(outbox.Where(m => (string)m["recipientId"] == peerId).ToArray(), user);
             UpdateMessageViews(true);

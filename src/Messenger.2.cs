@@ -284,20 +284,23 @@ namespace Illusion
                 me["token"] = result["token"];
                 // Pins the key the server returns for the account's display identity, so a changed
                 // key is caught at sign-in.
-                if (me.ContainsKey("display")) Pin((Dictionary<string, object>)me["display"]);
+                try { if (me.ContainsKey("display")) Pin((Dictionary<string, object>)me["display"]); }
+                catch { me = null; throw; }
                 // A missing local key file means there is no key on this device. A new account
-                // must save a backup first. An existing account must restore one. If the restore
-                // fails, the method returns before Enter, so the user stays on the sign-in screen.
+                // must save a backup first. An existing account must restore one. If a pin, backup or
+                // restore fails, me is cleared before Enter, so the user stays on the sign-in screen
+                // signed out.
                 if (!System.IO.File.Exists(KeyPath((string)me["username"])))
                     if (register)
                     {
                         Get<TextBlock>("AuthError").Text = "Save your recovery backup before continuing.";
-                        await BackupKey();
+                        try { await BackupKey(); } catch { me = null; throw; }
                     }
                     else
                     {
                         try { await RestoreKeyWithPassword(); }
                         catch (Exception caught) {
+                            me = null;
                             Get<TextBlock>("AuthError").Text = T(caught.Message);
                             return;
                         }

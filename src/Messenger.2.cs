@@ -132,8 +132,8 @@ namespace Illusion
         {
             ApplyWindowLanguage();
             Get<Button>("FindButton").Content = "+  " + T("Start a conversation");
-            Get<Button>("AuthButton").Content = T("Sign in");
-            Get<Button>("SwitchAuthButton").Content = T("Create an account");
+            Get<Button>("AuthButton").Content = T(register ? "Create an account" : "Sign in");
+            Get<Button>("SwitchAuthButton").Content = T(register ? "Sign in" : "Create an account");
             UpdateAttachment();
 
             // Before sign-in there is no chat state to redraw, so the method stops after the

@@ -148,7 +148,7 @@ public partial class Messenger {
                 // there is no comma, IndexOf returns -1 and the whole string is kept.
                 pendingMedia=new Dictionary<string,object>{{"kind","photo"},{"mime","image/jpeg"},{"data",encoded.Substring(encoded.IndexOf(',')+1)}};
                 UpdateAttachment();
-            }catch{}
+            }catch(Exception ex){ShowNotice(ex.Message,true);}
         });
         Get<Button>("SearchChatButton").Click+=delegate{OpenSearch();};
         Get<TextBox>("ChatSearchInput").TextChanged+=delegate{searchIndex=-1;SearchMessages(false);};

@@ -75,7 +75,7 @@ namespace Illusion {
                 int width = Math.Min(320, player.NaturalVideoWidth == 0 ? 320 : player.NaturalVideoWidth);
                 // Zero dimensions fall back to 320x180 so the bitmap always has a non-zero size.
                 // The same 1280x720 source gives width 320 and height 320*720/1280 = 180.
-                int height = (int)Math.Max(1d, Math.Min(320, player.NaturalVideoWidth == 0 ? 180 : player.NaturalVideoWidth) * (double)(player.NaturalVideoHeight == 0 ? 180 : player.NaturalVideoHeight) / Math.Max(1, player.NaturalVideoWidth));
+                int height = (int)Math.Max(1d, width * (double)(player.NaturalVideoHeight == 0 ? 180 : player.NaturalVideoHeight) / (player.NaturalVideoWidth == 0 ? 320 : player.NaturalVideoWidth));
                 RenderTargetBitmap target = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
                 target.Render(visual);
                 target.Freeze();

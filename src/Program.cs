@@ -12,6 +12,7 @@ using System.Windows.Threading;
 using System.Web.Script.Serialization;
 
 namespace Illusion {
+ internal static class BuildInfo{internal const string Version="1.3.0";}
  public partial class Messenger {
   public async Task OpenOnceAsync(Dictionary<string,object> stub) {
    // The key, user id and peer are captured before the first await, so decryption and display use

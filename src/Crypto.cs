@@ -39,7 +39,7 @@ namespace Illusion
   /// written in invariant culture, so the signed text does not depend on locale.
   /// </summary>
   public static string SignRecovery(string challengeId,string username,string nonce,long expiresAt,string privateKey)
-  {const string CX="illusion:account-recovery:v1";string text=CX+"\n"+challengeId+"\n"+username+"\n"+nonce+"\n"+expiresAt.ToString(System.Globalization.CultureInfo.InvariantCulture);using(var r=Rsa(privateKey))return B64(r.SignData(Encoding.UTF8.GetBytes(text),"SHA256"));}
+  {const string Domain="illusion:account-recovery:v1";string text=Domain+"\n"+challengeId+"\n"+username+"\n"+nonce+"\n"+expiresAt.ToString(System.Globalization.CultureInfo.InvariantCulture);using(var r=Rsa(privateKey))return B64(r.SignData(Encoding.UTF8.GetBytes(text),"SHA256"));}
   /// <summary>
   /// DPAPI ties the blob to the current Windows user. Another account cannot unprotect it.
   /// </summary>

@@ -21,19 +21,19 @@ namespace Illusion {
         /// </summary>
         async void ShowRecoverySettings() {
             if (me == null) return;
-            Dictionary<string, object> vows;
+            Dictionary<string, object> emailStatus;
             try {
-                vows = await Api("GET", "/v1/email/status", null, true);
+                emailStatus = await Api("GET", "/v1/email/status", null, true);
             } catch (Exception ex) { Get<TextBlock>("StatusLabel").Text = ex.Message; return; }
             var box = new StackPanel();
             // A missing "verified" key counts as not verified, so an older or partial status reply
             // falls through to the setup paths.
-            bool verified = vows.ContainsKey("verified") && Convert.ToBoolean(vows["verified"]);
-            box.Children.Add(Label(verified ? "Recovery Gmail is already verified: " + Convert.ToString(vows["email"]) : "Verify a Gmail address to enable password recovery. It is used only for account security codes.", 13));
+            bool verified = emailStatus.ContainsKey("verified") && Convert.ToBoolean(emailStatus["verified"]);
+            box.Children.Add(Label(verified ? "Recovery Gmail is already verified: " + Convert.ToString(emailStatus["email"]) : "Verify a Gmail address to enable password recovery. It is used only for account security codes.", 13));
             if (verified) { Dialog("Account recovery", box).ShowDialog(); return; }
             // A missing "available" key is treated the same as false, so the form only appears
             // when the server says Gmail recovery is offered.
-            if (!vows.ContainsKey("available") || !Convert.ToBoolean(vows["available"])) {
+            if (!emailStatus.ContainsKey("available") || !Convert.ToBoolean(emailStatus["available"])) {
                 box.Children.Add(Label("Gmail recovery is not configured on this Illusion server yet. You can reset your password with the device key saved on this device or restore a .illusionkey backup.", 13));
                 Dialog("Account recovery", box).ShowDialog(); return;
             }
@@ -68,11 +68,11 @@ namespace Illusion {
             if (picker.ShowDialog(Window) != true) return;
             // The key, username and server are read on the UI thread before the background work,
             // so that work does not touch instance state.
-            string key = privateKey, who = (string)me["username"], st = server;
+            string key = privateKey, who = (string)me["username"], address = server;
             var value = await Task.Run(() => Crypto.Backup(key, password));
             // The username and server go into the file in plain form so restore can check them
             // before asking for the password.
-            value["username"] = who; value["server"] = st; File.WriteAllText(picker.FileName, json.Serialize(value));
+            value["username"] = who; value["server"] = address; File.WriteAllText(picker.FileName, json.Serialize(value));
             Get<TextBlock>("StatusLabel").Text = "Encryption key backup saved. Keep the file and password safe.";
         }
         /// <summary>

@@ -20,7 +20,7 @@ namespace Illusion {
 			await Guard(FindPeer);
 		}
 
-		async void DismissOnEnter (object sender, KeyEventArgs e)
+		async void Find_KeyDown (object sender, KeyEventArgs e)
 		{
 			if (e.Key == Key.Return)
 				await Guard(FindPeer);

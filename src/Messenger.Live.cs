@@ -20,12 +20,12 @@ namespace Illusion
     {
         async Task<bool> CloudLiveLoopAsync(CancellationToken cancellation, int gen)
         {
-            Dictionary<string, object> me;
-            try { me = await Api("GET", "/v1/public", null, true); }
+            Dictionary<string, object> publicInfo;
+            try { publicInfo = await Api("GET", "/v1/public", null, true); }
             catch { return false; }
             // Returning false tells the caller the live socket cannot be used, either because the
             // public call failed or because the server reports another transport.
-            if (!me.ContainsKey("liveTransport") || (string)me["liveTransport"] != "websocket") return false;
+            if (!publicInfo.ContainsKey("liveTransport") || (string)publicInfo["liveTransport"] != "websocket") return false;
             int delay = 1000;
             while (!cancellation.IsCancellationRequested && gen == generation && !closing)
             {

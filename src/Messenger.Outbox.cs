@@ -78,18 +78,18 @@ namespace Illusion {
             try {
                 envelope = await Task.Run(() => Crypto.Encrypt(content, senderId, recipientId, clientId, ownKey, peerKey, policy));
                 if (gen != generation || me == null) return;
-                var capturedMessage = new Dictionary<string, object>() {
+                var entry = new Dictionary<string, object>() {
                     { "senderId", senderId }, { "recipientId", recipientId }, { "clientId", clientId }, { "envelope", envelope }, { "media", localMedia }, { "viewOnce", viewOnce }, { "createdAt", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() }
                 };
                 // The size is measured as serialized JSON text length of every queued entry plus
                 // the new one, against the 8,000,000 limit.
-                if (outbox.Sum(m => json.Serialize(m).Length) + json.Serialize(capturedMessage).Length > maxOutboxBytes)
+                if (outbox.Sum(m => json.Serialize(m).Length) + json.Serialize(entry).Length > maxOutboxBytes)
                     throw new Exception("Your encrypted outbox is full (8 MB). Reconnect before adding another attachment.");
-                outbox.Add(capturedMessage);
+                outbox.Add(entry);
                 // If persisting fails, the entry is removed again so memory and disk hold the same
                 // outbox.
                 try { SaveLocalState(); }
-                catch { outbox.Remove(capturedMessage); throw; }
+                catch { outbox.Remove(entry); throw; }
                 // Keyed as sender|clientId so the local copy can be shown before the server
                 // assigns an id.
                 decoded[senderId + "|" + clientId] = new Content { Text = viewOnce ? "View-once message" : trimmed, Reply = viewOnce ? null : localReply, Media = viewOnce ? null : LocalMedia(localMediaPreview, localMedia) };

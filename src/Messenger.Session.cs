@@ -24,7 +24,7 @@ namespace Illusion {
   void StopExperience(){if(sessionStop!=null){sessionStop.Cancel();sessionStop=null;}syncTask=null;}
   static void ObserveCloudHeartbeat(Task heartbeat){heartbeat.ContinueWith(t=>t.Exception,TaskContinuationOptions.OnlyOnFaulted|TaskContinuationOptions.ExecuteSynchronously);}
   bool HasMutationIntent(){return outbox.Count>0||dirtyLocal;}
-  bool conversationHasUnseen(){return peer!=null&&Get<Button>("NewMessagesButton").Visibility==Visibility.Visible;}
+  bool ConversationHasUnseen(){return peer!=null&&Get<Button>("NewMessagesButton").Visibility==Visibility.Visible;}
   static string PasswordBoxText(PasswordBox box){return box.Password;}
   static string Str(string value){return (value??"").Trim();}
   string GetAuth(string name){object box=Window.FindName(name);return box is PasswordBox?((PasswordBox)box).Password:((TextBox)box).Text.Trim();}

@@ -239,16 +239,16 @@ namespace Illusion
             if (uri.Scheme == "http" && !uri.IsLoopback)
             {
                 System.Net.IPAddress address;
-                bool private_ = false;
+                bool isPrivate = false;
                 if (System.Net.IPAddress.TryParse(uri.Host, out address))
                 {
                     byte[] bytes = address.GetAddressBytes();
-                    private_ = bytes.Length == 4 && (
+                    isPrivate = bytes.Length == 4 && (
                         bytes[0] == 10 ||
                         (bytes[0] == 192 && bytes[1] == 168) ||
                         (bytes[0] == 172 && bytes[1] >= 16 && bytes[1] <= 31));
                 }
-                if (!private_ || Get<CheckBox>("LanConsent").IsChecked != true)
+                if (!isPrivate || Get<CheckBox>("LanConsent").IsChecked != true)
                     throw new Exception("Use HTTPS for internet servers. For a trusted LAN, use its private IPv4 address and allow local HTTP.");
             }
             // Stores the scheme, host and port only. API paths are appended to this value later.
@@ -342,13 +342,13 @@ namespace Illusion
 
         async Task FindPeer()
         {
-            StackPanel reveal = new StackPanel();
-            reveal.Children.Add(Label("Find someone by username and send an invitation. No phone number required.", 14));
+            StackPanel panel = new StackPanel();
+            panel.Children.Add(Label("Find someone by username and send an invitation. No phone number required.", 14));
             TextBox search = new TextBox { Width = 300, Margin = new Thickness(0, 8, 12, 0), HorizontalAlignment = HorizontalAlignment.Left };
-            reveal.Children.Add(search);
+            panel.Children.Add(search);
             ListBox box = new ListBox { DisplayMemberPath = "[username]", Height = 240, Margin = new Thickness(0, 12, 0, 0) };
-            reveal.Children.Add(box);
-            Window dialog = Dialog("Find or invite", reveal);
+            panel.Children.Add(box);
+            Window dialog = Dialog("Find or invite", panel);
             // Waits 220 ms and then searches only if the text has not changed in the meantime.
             // Fast typing therefore sends one request, for the final text.
             search.TextChanged += async delegate {

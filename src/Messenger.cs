@@ -133,7 +133,7 @@ public Messenger(string profileDir=null){ ProfileDir = profileDir ?? System.IO.P
    if(token.Length>0){ if(unlocked || hasMutationIntent) await Guard(Refresh).ConfigureAwait(true); else if(sessionStop==null){ sessionStop=new CancellationTokenSource(); StartBackgroundSync(sessionStop.Token); } }
    // Polling slows with activity: 4.5 s with no chats and no open peer, 4 s while the open
    // conversation reports unseen items, otherwise 16 s.
-   await Task.Delay(latestChats.Length==0 && peer==null ? 4500 : (conversationHasUnseen()==true ? 4000 : 16000));
+   await Task.Delay(latestChats.Length==0 && peer==null ? 4500 : (ConversationHasUnseen() ? 4000 : 16000));
   } }; }
 string ConfigPath{get{return System.IO.Path.Combine(ProfileDir,"settings.json");}} string Setting(string key,string fallback){string value;return settings.TryGetValue(key,out value)?value:fallback;}
 void InitializeLocalization(){ using(var s=typeof(Messenger).Assembly.GetManifestResourceStream("translations.json")) if(s!=null){ using(var reader=new StreamReader(s)){ var data=json.Deserialize<Dictionary<string,object>>(reader.ReadToEnd()); translationEnglish=(ArrayList)data["english"]; translationLanguages=(ArrayList)data["languages"]; translationRows=(Dictionary<string,object>)data["rows"]; } }

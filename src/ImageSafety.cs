@@ -21,7 +21,7 @@ namespace Illusion
    // JPEG
    else if(b.Length>=4&&b[0]==255&&b[1]==216){int p=2;while(p+4<=b.Length){if(b[p++]!=255)throw new Exception("Invalid image header.");while(p<b.Length&&b[p]==255)p++;if(p>=b.Length)break;int m=b[p++];if(m==217||m==218)break;if(m==1||(m>=208&&m<=215))continue;if(p+2>b.Length)break;int len=U16(b,p);if(len<2||p+len>b.Length)break;if((m>=192&&m<=195)||(m>=197&&m<=199)||(m>=201&&m<=203)||(m>=205&&m<=207)){if(len<8)break;h=U16(b,p+3);w=U16(b,p+5);break;}p+=len;}}
    // Decoder memory is width*height*bytes-per-pixel; reject oversized images before decoding.
-   if(w<=0||h<=0||w>8192||h>8192||(long)w*h>16*1024*1024)throw new Exception("Use a PNG/JPEG with sides up to 8192 pixels and at most 16 megapixels.");
+   if(w<=0||h<=0||w>8192||h>8192||w*h>16*1024*1024)throw new Exception("Use a PNG/JPEG with sides up to 8192 pixels and at most 16 megapixels.");
    width=(int)w;height=(int)h;
   }
  }

@@ -128,8 +128,7 @@ namespace Illusion {
             // first entry is used instead.
             if (font.SelectedItem == null) font.SelectedIndex = 0;
             var effect = new ComboBox();
-            var effectValues = ProfileEffects;
-            foreach (string value in effectValues) {
+            foreach (string value in ProfileEffects) {
                 effect.Items.Add(value);
             }
             effect.SelectedItem = Convert.ToString(p["effect"]);

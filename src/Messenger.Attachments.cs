@@ -99,8 +99,7 @@ namespace Illusion {
             }
             OpenFileDialog picker = new OpenFileDialog();
             picker.Filter = "Supported files|*.png;*.jpg;*.jpeg;*.mp4;*.wav;*.mp3;*.txt;*.md|All files|*.*";
-            bool? accepted = picker.ShowDialog(Window);
-            if (accepted != true) {
+            if (picker.ShowDialog(Window) != true) {
                 return;
             }
             if (new FileInfo(picker.FileName).Length > 4 * 1024 * 1024) {

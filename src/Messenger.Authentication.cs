@@ -22,8 +22,7 @@ async Task AuthenticateAsync()
 {
  // The disabled button doubles as a re-entry guard. While one attempt runs, further clicks return
  // at once, and the finally block always re-enables the buttons.
- var authButtonEnabled = Get<Button>("AuthButton").IsEnabled;
- if(!authButtonEnabled) return;
+ if(!Get<Button>("AuthButton").IsEnabled) return;
  // The generation is captured so that a sign-out or a newer attempt made during an await makes
  // this attempt stop quietly instead of overwriting the newer state.
  var authGeneration=generation; Get<Button>("AuthButton").IsEnabled=false; Get<Button>("SwitchAuthButton").IsEnabled=false; Get<Button>("ImportKeyButton").IsEnabled=false; Get<Button>("ImportConnectionButton").IsEnabled=false; try{

@@ -31,10 +31,7 @@ public partial class Messenger {
 
     void InitializeConsent(){
         foreach(string id in new[]{"privacy","terms"}){
-            // Each handler gets its own copy of the loop value, so every link opens its own
-            // document.
-            string captured=id;
-            Get<Button>(id=="privacy" ? "PrivacyLink" : "TermsLink").Click += delegate{ ShowPolicy(captured); };
+            Get<Button>(id=="privacy" ? "PrivacyLink" : "TermsLink").Click += delegate{ ShowPolicy(id); };
         }
         foreach(KeyValuePair<string,string> item in new Dictionary<string,string>{
             {"UsernameInput","Username"},{"PasswordInput","Password"},{"DisplayNameInput","Display name"},
@@ -64,9 +61,8 @@ public partial class Messenger {
         p.Children.Add(Label("Privacy, policies and your data",23));
         p.Children.Add(Label("No payments, analytics or marketing emails. Chat encryption is unaudited; reports share only selected evidence. Operator details are shown in each policy.",13));
         foreach(string name in new[]{"privacy","terms","refunds","cookies","licenses","accessibility"}){
-            string captured=name;
             Button b=new Button{Content=name=="cookies"?"Cookies and device storage":name,Margin=new Thickness(0,0,0,7)};
-            b.Click+=delegate{ShowPolicy(captured);};
+            b.Click+=delegate{ShowPolicy(name);};
             p.Children.Add(b);
         }
         Button deletion=new Button{Content=T("Request account deletion"),IsEnabled=me!=null,Margin=new Thickness(0,15,0,0)};

@@ -123,7 +123,7 @@ namespace Illusion {
   /// A chat with no timer entry reads as 0, and that value is looked up in ChatTimers to choose the
   /// label.
   /// </summary>
-  void UpdateTimerHint(){if(peer==null)return;int t;chatTimers.TryGetValue((string)peer["id"],out t);this.Get<TextBlock>("ComposerHint").Text="◇ "+T("Encrypted · Auto-delete: ")+T(TimerNames[Array.IndexOf(ChatTimers,t)]);}
+  void UpdateTimerHint(){if(peer==null)return;int t;chatTimers.TryGetValue((string)peer["id"],out t);Get<TextBlock>("ComposerHint").Text="◇ "+T("Encrypted · Auto-delete: ")+T(TimerNames[Array.IndexOf(ChatTimers,t)]);}
   void RemoveFromCache(IEnumerable<long> ids){
    // An empty id set returns early, skipping the dirty flag and every redraw.
    var gone=new HashSet<long>(ids);if(gone.Count==0)return;

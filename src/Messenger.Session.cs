@@ -25,7 +25,6 @@ namespace Illusion {
   static void ObserveCloudHeartbeat(Task heartbeat){heartbeat.ContinueWith(t=>t.Exception,TaskContinuationOptions.OnlyOnFaulted|TaskContinuationOptions.ExecuteSynchronously);}
   bool HasMutationIntent(){return outbox.Count>0||dirtyLocal;}
   bool ConversationHasUnseen(){return peer!=null&&Get<Button>("NewMessagesButton").Visibility==Visibility.Visible;}
-  static string PasswordBoxText(PasswordBox box){return box.Password;}
   static string Str(string value){return (value??"").Trim();}
   string GetAuth(string name){object box=Window.FindName(name);return box is PasswordBox?((PasswordBox)box).Password:((TextBox)box).Text.Trim();}
   // Plaintext playback copies whose deletion a previous run could not finish are removed at start.

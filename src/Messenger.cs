@@ -119,7 +119,7 @@ public Messenger(string profileDir=null){ ProfileDir = profileDir ?? System.IO.P
    // While the window is inactive the loop only idles at 650 ms steps and does no network work.
    if(!Window.IsActive){ await Task.Delay(650); continue; }
    string username=token.Length>0?Str(Get<TextBox>("UsernameInput").Text):Setting("username","");
-   bool unlocked=token.Length>0 || !Str(PasswordBoxText(Get<PasswordBox>("PasswordInput"))).Equals("");
+   bool unlocked=token.Length>0 || Str(Get<PasswordBox>("PasswordInput").Password)!="";
    bool encryptionRecoveryRequired=unlocked && syncTask==null && !File.Exists(KeyPath(username));
    bool rememberedPasswordPending=username.Length>0 && Setting("remember.password","").Length>0;
    bool hasMutationIntent=token.Length>0 && HasMutationIntent();

@@ -88,7 +88,7 @@ public Messenger(string profileDir=null){ ProfileDir = profileDir ?? System.IO.P
  // A missing or unreadable settings file is ignored, and loading starts from empty settings.
  // Loaded keys overwrite any already present.
  try{ if(File.Exists(ConfigPath)) foreach(var x in json.Deserialize<Dictionary<string,string>>(File.ReadAllText(ConfigPath))) settings[x.Key]=x.Value;}catch{}
- InitializeLocalization(); CaptureLocalizedElements(Window.Content as DependencyObject, false); ApplyWindowLanguage(); Get<TextBlock>("VersionLabel").Text="1.3.0"; Get<Button>("AuthButton").Content=T("Sign in"); Get<Button>("SwitchAuthButton").Content=T("Create an account"); Get<Button>("TermsLink").Content=T("Terms"); Get<Button>("PrivacyLink").Content=T("Privacy"); InitializeConnection();
+ InitializeLocalization(); CaptureLocalizedElements(Window.Content as DependencyObject, false); ApplyWindowLanguage(); Get<TextBlock>("VersionLabel").Text=BuildInfo.Version; Get<Button>("AuthButton").Content=T("Sign in"); Get<Button>("SwitchAuthButton").Content=T("Create an account"); Get<Button>("TermsLink").Content=T("Terms"); Get<Button>("PrivacyLink").Content=T("Privacy"); InitializeConnection();
  Get<TextBox>("UsernameInput").Text=Setting("username",""); Get<CheckBox>("LanConsent").IsChecked=Setting("lan","false")=="true"; ApplyTheme(); DrawAura();
  Get<Canvas>("ChatWallpaper").SizeChanged += (s,e)=>DrawWallpaper();
  Get<Button>("SwitchAuthButton").Click += (s,e)=>ToggleAuth(); Get<Button>("AuthButton").Click += async(s,e)=>await Guard(AuthenticateAsync);

@@ -18,7 +18,7 @@ namespace Illusion
 {
  public static class Crypto
  {
-  public static byte[] Random(int size){byte[] b=new byte[size];using(var r=System.Security.Cryptography.RandomNumberGenerator.Create())r.GetBytes(b);return b;}
+  public static byte[] Random(int size){byte[] b=new byte[size];using(var r=RandomNumberGenerator.Create())r.GetBytes(b);return b;}
   public static string B64(byte[] b){return Convert.ToBase64String(b);}
   public static byte[] Un64(object b){return Convert.FromBase64String((string)b);}
   /// <summary>
@@ -26,25 +26,25 @@ namespace Illusion
   /// are refused before parsing. Any key that is not 3072 bits throws. The provider is disposed if
   /// any check fails.
   /// </summary>
-  public static RSACryptoServiceProvider Rsa(string xml){var r=new RSACryptoServiceProvider(3072);r.PersistKeyInCsp=false;try{if(xml!=null){if(xml.Length>8192||xml.Contains("<!")||xml.Contains("<?")||xml.Contains("&"))throw new System.Security.Cryptography.CryptographicException("Invalid RSA key XML.");r.FromXmlString(xml);if(r.KeySize!=3072)throw new System.Security.Cryptography.CryptographicException("A 3072-bit RSA key is required.");}return r;}catch{r.Dispose();throw;}}
+  public static RSACryptoServiceProvider Rsa(string xml){var r=new RSACryptoServiceProvider(3072);r.PersistKeyInCsp=false;try{if(xml!=null){if(xml.Length>8192||xml.Contains("<!")||xml.Contains("<?")||xml.Contains("&"))throw new CryptographicException("Invalid RSA key XML.");r.FromXmlString(xml);if(r.KeySize!=3072)throw new CryptographicException("A 3072-bit RSA key is required.");}return r;}catch{r.Dispose();throw;}}
   public static string NewKey(){using(var r=Rsa(null))return r.ToXmlString(true);}
   public static string Public(string key){using(var r=Rsa(key))return r.ToXmlString(false);}
   /// <summary>
   /// Hashes the exact key string, so the same key written with different XML formatting gives a
   /// different fingerprint.
   /// </summary>
-  public static string Fingerprint(string key){using(var s=SHA256.Create())return System.BitConverter.ToString(s.ComputeHash(Encoding.UTF8.GetBytes(key))).Replace("-","").ToLowerInvariant();}
+  public static string Fingerprint(string key){using(var s=SHA256.Create())return BitConverter.ToString(s.ComputeHash(Encoding.UTF8.GetBytes(key))).Replace("-","").ToLowerInvariant();}
   /// <summary>
   /// The domain prefix stops this signature from being reused as a message signature. The expiry is
   /// written in invariant culture, so the signed text does not depend on locale.
   /// </summary>
   public static string SignRecovery(string challengeId,string username,string nonce,long expiresAt,string privateKey)
-  {const string Domain="illusion:account-recovery:v1";string text=Domain+"\n"+challengeId+"\n"+username+"\n"+nonce+"\n"+expiresAt.ToString(System.Globalization.CultureInfo.InvariantCulture);using(var r=Rsa(privateKey))return B64(r.SignData(Encoding.UTF8.GetBytes(text),"SHA256"));}
+  {const string Domain="illusion:account-recovery:v1";string text=Domain+"\n"+challengeId+"\n"+username+"\n"+nonce+"\n"+expiresAt.ToString(CultureInfo.InvariantCulture);using(var r=Rsa(privateKey))return B64(r.SignData(Encoding.UTF8.GetBytes(text),"SHA256"));}
   /// <summary>
   /// DPAPI ties the blob to the current Windows user. Another account cannot unprotect it.
   /// </summary>
-  public static string Protect(string value){return B64(System.Security.Cryptography.ProtectedData.Protect(Encoding.UTF8.GetBytes(value),null,System.Security.Cryptography.DataProtectionScope.CurrentUser));}
-  public static string Unprotect(string value){return Encoding.UTF8.GetString(System.Security.Cryptography.ProtectedData.Unprotect(Convert.FromBase64String(value),null,System.Security.Cryptography.DataProtectionScope.CurrentUser));}
+  public static string Protect(string value){return B64(ProtectedData.Protect(Encoding.UTF8.GetBytes(value),null,DataProtectionScope.CurrentUser));}
+  public static string Unprotect(string value){return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(value),null,DataProtectionScope.CurrentUser));}
   static byte[] Aes(byte[] input,byte[] key,byte[] iv,bool encrypt){using(var a=System.Security.Cryptography.Aes.Create()){a.Key=key;a.IV=iv;a.Mode=CipherMode.CBC;a.Padding=PaddingMode.PKCS7;using(var t=encrypt?a.CreateEncryptor():a.CreateDecryptor())return t.TransformFinalBlock(input,0,input.Length);}}
   static byte[] Mac(byte[] key,byte[] iv,byte[] ciphertext){using(var h=new HMACSHA256(key))return h.ComputeHash(iv.Concat(ciphertext).ToArray());}
   /// <summary>
@@ -57,7 +57,7 @@ namespace Illusion
   /// view-once flag as "1" or "0" and the TTL in invariant culture, so changing the policy also
   /// breaks the signature.
   /// </summary>
-  public static string SignedText(string sender,string recipient,string clientId,Dictionary<string,object> e){var k=(Dictionary<string,object>)e["keys"];var parts=new List<string>{"illusion:v"+Convert.ToString(e["v"]),sender,recipient,clientId,(string)e["iv"],(string)e["ciphertext"],(string)e["mac"],(string)k[sender],(string)k[recipient]};if(Convert.ToInt32(e["v"])==2){var p=(Dictionary<string,object>)e["policy"];parts.Add((bool)p["viewOnce"]?"1":"0");parts.Add(Convert.ToString(p["ttlSeconds"],System.Globalization.CultureInfo.InvariantCulture));}return string.Join("\n",parts);}
+  public static string SignedText(string sender,string recipient,string clientId,Dictionary<string,object> e){var k=(Dictionary<string,object>)e["keys"];var parts=new List<string>{"illusion:v"+Convert.ToString(e["v"]),sender,recipient,clientId,(string)e["iv"],(string)e["ciphertext"],(string)e["mac"],(string)k[sender],(string)k[recipient]};if(Convert.ToInt32(e["v"])==2){var p=(Dictionary<string,object>)e["policy"];parts.Add((bool)p["viewOnce"]?"1":"0");parts.Add(Convert.ToString(p["ttlSeconds"],CultureInfo.InvariantCulture));}return string.Join("\n",parts);}
   /// <summary>
   /// The message key is wrapped for both the sender and the recipient, so the sender can read its
   /// own message later. The policy is attached before signing, which puts it under the signature.

@@ -48,12 +48,12 @@ namespace Illusion {
             box.Children.Add(verify); dialog = Dialog("Connect Gmail for account recovery", box);
             // The message is shown whether or not the address was accepted, as long as the call
             // does not throw.
-            send.Click += async (s, e) => { await Api("POST", "/v1/email/verification/start", new { email = email.Text }, true); System.Windows.MessageBox.Show(dialog, T("If the Gmail address can be used, a six-letter code has been sent.")); };
+            send.Click += async (s, e) => { await Api("POST", "/v1/email/verification/start", new { email = email.Text }, true); MessageBox.Show(dialog, T("If the Gmail address can be used, a six-letter code has been sent.")); };
             verify.Click += async (s, e) => {
                 var result = await Api("POST", "/v1/email/verification/complete", new { email = email.Text, code = code.Text }, true);
                 // The returned user replaces the in-memory account, and a protected copy is saved
                 // to settings so the verified state survives a restart.
-                me = (Dictionary<string, object>)result["user"]; settings["account"] = Crypto.Protect(json.Serialize(me)); SaveSettings(); UpdateSelfProfile(); System.Windows.MessageBox.Show(dialog, T("Gmail verified and account recovery is ready.")); dialog.Close();
+                me = (Dictionary<string, object>)result["user"]; settings["account"] = Crypto.Protect(json.Serialize(me)); SaveSettings(); UpdateSelfProfile(); MessageBox.Show(dialog, T("Gmail verified and account recovery is ready.")); dialog.Close();
             }; dialog.ShowDialog();
         }
         /// <summary>

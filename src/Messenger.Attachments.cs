@@ -37,7 +37,7 @@ namespace Illusion {
         /// Returns a frozen 320-pixel-wide poster frame for MP4 bytes, or null when the video
         /// cannot be opened or rendered.
         /// </summary>
-        async System.Threading.Tasks.Task<ImageSource> VideoPoster(byte[] bytes) {
+        async Task<ImageSource> VideoPoster(byte[] bytes) {
             string dir = Path.Combine(ProfileDir, "playback");
             Directory.CreateDirectory(dir);
             // MediaPlayer opens a URI rather than bytes, so the video is written to a uniquely
@@ -48,13 +48,13 @@ namespace Illusion {
             player.Volume = 0;
             try {
                 File.WriteAllBytes(file, bytes);
-                var opened = new System.Threading.Tasks.TaskCompletionSource<bool>();
+                var opened = new TaskCompletionSource<bool>();
                 player.MediaOpened += delegate { opened.TrySetResult(true); };
                 player.MediaFailed += delegate(object sender, ExceptionEventArgs e) { opened.TrySetResult(false); };
                 player.Open(new Uri(file));
                 // If neither MediaOpened nor MediaFailed fires within 5 seconds, no poster is
                 // made, so a stuck decoder cannot hang the preview.
-                var first = await System.Threading.Tasks.Task.WhenAny(opened.Task, System.Threading.Tasks.Task.Delay(5000));
+                var first = await Task.WhenAny(opened.Task, Task.Delay(5000));
                 if (first != opened.Task || !opened.Task.Result) {
                     return null;
                 }
@@ -63,7 +63,7 @@ namespace Illusion {
                 player.Position = TimeSpan.FromMilliseconds(40);
                 // Seeking does not block, so this short wait gives the decoder time to present the
                 // frame before DrawVideo captures it.
-                await System.Threading.Tasks.Task.Delay(120);
+                await Task.Delay(120);
                 DrawingVisual visual = new DrawingVisual();
                 using (DrawingContext draw = visual.RenderOpen()) {
                     // Rendering before the RenderTargetBitmap is sized lets the drawn rectangle
@@ -93,7 +93,7 @@ namespace Illusion {
         async void AttachFile() {
             await Guard(AttachMedia);
         }
-        async System.Threading.Tasks.Task AttachMedia() {
+        async Task AttachMedia() {
             if (me == null || peer == null) {
                 return;
             }
@@ -110,7 +110,7 @@ namespace Illusion {
             // wrong chat.
             int selected = conversationVersion;
             string chosenFile = picker.FileName;
-            Dictionary<string, object> prepared = await System.Threading.Tasks.Task.Run(delegate {
+            Dictionary<string, object> prepared = await Task.Run(delegate {
                 string extension = Path.GetExtension(chosenFile).ToLowerInvariant();
                 if (extension == ".mp4") {
                     byte[] bytes = File.ReadAllBytes(chosenFile);
@@ -163,7 +163,7 @@ namespace Illusion {
         async void OpenChatOptions() {
             await Guard(ChatOptions);
         }
-        async System.Threading.Tasks.Task ChatOptions() {
+        async Task ChatOptions() {
             if (peer == null || me == null) {
                 return;
             }

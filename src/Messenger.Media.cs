@@ -93,15 +93,15 @@ namespace Illusion {
     BorderThickness=new Thickness(Str(p,"effect","Orbit")=="None"?0:2),ClipToBounds=true};
    System.Windows.Automation.AutomationProperties.SetName(avatar,"Profile picture for @"+user["username"]);
    // An avatar that cannot be decoded falls back silently to the initial letter.
-   try{var image=ImageData(Str(p,"avatar",""));if(image!=null){avatar.Background=new ImageBrush(image){Stretch=System.Windows.Media.Stretch.UniformToFill};return avatar;}}catch{}
+   try{var image=ImageData(Str(p,"avatar",""));if(image!=null){avatar.Background=new ImageBrush(image){Stretch=Stretch.UniformToFill};return avatar;}}catch{}
    // The letter falls back to "I" when there is no display name.
-   avatar.Child=new TextBlock{Text=Str(user,"displayName","I").Substring(0,1).ToUpperInvariant(),Foreground=Brushes.White,HorizontalAlignment=System.Windows.HorizontalAlignment.Center,VerticalAlignment=System.Windows.VerticalAlignment.Center,FontWeight=System.Windows.FontWeights.Bold,FontSize=size/2.5};
+   avatar.Child=new TextBlock{Text=Str(user,"displayName","I").Substring(0,1).ToUpperInvariant(),Foreground=Brushes.White,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center,FontWeight=FontWeights.Bold,FontSize=size/2.5};
    return avatar;
   }
   void DecorateProfile(StackPanel panel,Dictionary<string,object> user){
    var p=UserProfile(user);
    var banner=new Grid{Height=145,Background=Brush(Str(p,"accent","#467AFF")),ClipToBounds=true,Margin=new Thickness(0,0,0,12)};
-   try{var image=ImageData(Str(p,"banner",""));if(image!=null)banner.Background=new ImageBrush(image){Stretch=System.Windows.Media.Stretch.UniformToFill};}catch{}
+   try{var image=ImageData(Str(p,"banner",""));if(image!=null)banner.Background=new ImageBrush(image){Stretch=Stretch.UniformToFill};}catch{}
    var effect=Str(p,"effect","Orbit");
    // Animation runs only if the effect is on, motion is enabled in settings, and the system allows
    // client-area animation.
@@ -110,7 +110,7 @@ namespace Illusion {
    // Only squares where x+y is even are drawn, giving a checker pattern of 25-pixel cells across
    // the banner.
    if(effect=="Checkerboard") for(int y=0;y<6;y++)for(int x=0;x<17;x++) if((x+y)%2==0){var square=new Rectangle{Width=25,Height=25,Fill=Brushes.White,Opacity=.15};Canvas.SetLeft(square,x*25);Canvas.SetTop(square,y*25);canvas.Children.Add(square);}
-   var avatar=ProfileAvatar(user,76);avatar.HorizontalAlignment=System.Windows.HorizontalAlignment.Left;avatar.VerticalAlignment=System.Windows.VerticalAlignment.Bottom;avatar.Margin=new Thickness(14);banner.Children.Add(avatar);
+   var avatar=ProfileAvatar(user,76);avatar.HorizontalAlignment=HorizontalAlignment.Left;avatar.VerticalAlignment=VerticalAlignment.Bottom;avatar.Margin=new Thickness(14);banner.Children.Add(avatar);
    if(effect=="Glow")avatar.Effect=new DropShadowEffect{Color=Colors.White,BlurRadius=24,ShadowDepth=0,Opacity=.8};
    panel.Children.Add(banner);panel.Children.Add(new TextBlock{Text=Str(user,"displayName",""),Foreground=Readable(Str(p,"textColor","#F1F5FF"),((SolidColorBrush)Window.Resources["PanelBackground"]).Color.ToString()),FontFamily=ProfileFont(Str(p,"font","Segoe UI")),FontSize=25,TextWrapping=TextWrapping.Wrap});
    panel.Children.Add(Label("@"+user["username"],13));panel.Children.Add(LabelRaw(Str(p,"bio","No description yet."),14));

@@ -159,6 +159,6 @@ string T(string source){ if(translationEnglish==null||translationRows==null||cur
  if(index<0) return source;
  // Translation rows are parallel to the English list by index, so a row shorter than the index, or
  // a non-list row, falls back to the untouched source including its glyphs.
- var values=translationRows[currentLanguage] as ArrayList; return values==null||index>=values.Count?source:prefix+System.Convert.ToString(values[index])+suffix; }
+ var values=translationRows[currentLanguage] as ArrayList; return values==null||index>=values.Count?source:prefix+Convert.ToString(values[index])+suffix; }
 }
 }

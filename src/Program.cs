@@ -84,4 +84,4 @@ namespace Illusion {
    doc.Children.Add(send);
    dialog.ShowDialog();
   }
- } public static class Program { [STAThread] public static void Main(string[] args) { ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; Application app=new Application(); app.DispatcherUnhandledException+=(s,e)=>{MessageBox.Show("Illusion couldn't complete that action. "+e.Exception.Message,"Illusion");e.Handled=true;}; Messenger engine=new Messenger(Environment.GetEnvironmentVariable("ILLUSION_PROFILE_DIR")); app.Run(engine.Window); } } }
+ } public static class Program { [STAThread] public static void Main(string[] args) { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; Application app=new Application(); app.DispatcherUnhandledException+=(s,e)=>{MessageBox.Show("Illusion couldn't complete that action. "+e.Exception.Message,"Illusion");e.Handled=true;}; Messenger engine=new Messenger(Environment.GetEnvironmentVariable("ILLUSION_PROFILE_DIR")); app.Run(engine.Window); } } }

@@ -223,8 +223,7 @@ namespace Illusion
                 {
                     return;
                 }
-                IEnumerable list = (IEnumerable)chatsData["chats"];
-                Dictionary<string, object>[] chats = list.Cast<Dictionary<string, object>>().ToArray();
+                Dictionary<string, object>[] chats = ((IEnumerable)chatsData["chats"]).Cast<Dictionary<string, object>>().ToArray();
                 // Every chat is stored in the contacts map before any last message is decoded, so
                 // decoding can look up the full list.
                 foreach (Dictionary<string, object> chat in chats)
